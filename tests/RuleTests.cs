@@ -92,8 +92,8 @@ public class RuleTests
     {
         dir = JobTests.Scratch();
         var request = (PrireZo.Request)FormatterServices.GetUninitializedObject(typeof(PrireZo.Request));
-        object[] values = { dir, new Dictionary<string, object>(), new List<object>() };
-        string[] names = { "Dir", "Data", "files" };
+        object[] values = { Guid.NewGuid().ToString("N"), dir, new Dictionary<string, object>(), new List<object>() };
+        string[] names = { "Token", "Dir", "Data", "files" };
         for (int i = 0; i < names.Length; i++)
             typeof(PrireZo.Request).GetField(names[i], BindingFlags.Instance | BindingFlags.NonPublic).SetValue(request, values[i]);
         return request;
@@ -160,6 +160,50 @@ public class RuleTests
         request.FromOpen(eml);
         Assert.Equal("eml", request.Data["kind"]);
         Assert.Equal(File.ReadAllText(eml), File.ReadAllText(Path.Combine(dir, "message.eml")));
+    }
+
+    /// <summary>Opens a request with a result already written; returns the exit code and whether the folder stayed.</summary>
+    static Tuple<int, bool> Answer(string app, string result, bool stray = false)
+    {
+        string dir;
+        PrireZo.Request request = Request(out dir);
+        File.WriteAllText(Path.Combine(dir, "result"), result);
+        if (stray) File.WriteAllText(Path.Combine(dir, "notiz.txt"), "");
+        int code = request.Open(app, true);
+        request.Dispose();
+        return Tuple.Create(code, Directory.Exists(dir));
+    }
+
+    [Fact]
+    public void RequestHandsTheFilesToTheAppAndMapsItsResult()
+    {
+        string folder = JobTests.Scratch(), a = Path.Combine(folder, "a.txt"), b = Path.Combine(folder, "b.pdf");
+        File.WriteAllText(a, "eins");
+        File.WriteAllBytes(b, new byte[] { 1, 2, 3 });
+        string dir;
+        PrireZo.Request request = Request(out dir);
+        Assert.Throws<IOException>(() => request.FromFiles(new[] { "a.txt" }));
+        Assert.Throws<FileNotFoundException>(() => request.FromFiles(new[] { Path.Combine(folder, "fehlt.txt") }));
+        request = Request(out dir);
+        request.FromFiles(new[] { a, b });
+        Assert.Equal("eins", File.ReadAllText(Path.Combine(dir, "attachment-0.bin")));
+        Assert.Equal(File.ReadAllBytes(b), File.ReadAllBytes(Path.Combine(dir, "attachment-1.bin")));
+
+        // The app stands in as a script that records its arguments and working folder.
+        string appDir = JobTests.Scratch(), app = Path.Combine(appDir, "app"), seen = app + ".out";
+        File.WriteAllText(app, "#!/bin/sh\necho \"$*|$(pwd)\" > \"$0.tmp\" && mv \"$0.tmp\" \"$0.out\"\n");
+        System.Diagnostics.Process.Start("chmod", "+x " + app).WaitForExit();
+        Assert.Equal(0, request.Open(app, false));
+        for (int i = 0; i < 100 && !File.Exists(seen); i++) System.Threading.Thread.Sleep(100);
+        Assert.Equal("--evnevex-mail-request=" + request.Token + "|" + appDir, File.ReadAllText(seen).TrimEnd());
+        Assert.Equal("{\"kind\":\"attachments\",\"attachments\":[{\"name\":\"a.txt\",\"slot\":\"attachment-0.bin\",\"size\":4}," +
+            "{\"name\":\"b.pdf\",\"slot\":\"attachment-1.bin\",\"size\":3}]}", File.ReadAllText(Path.Combine(dir, "request.json")));
+        request.Dispose();
+        Assert.Equal(3, Directory.GetFiles(dir).Length);
+
+        Assert.Equal(Tuple.Create(0, false), Answer(app, "sent"));
+        Assert.Equal(Tuple.Create(1, false), Answer(app, "cancel"));
+        Assert.Equal(Tuple.Create(2, true), Answer(app, "vielleicht", stray: true));
     }
 
     static void Release(string root, string name)
