@@ -92,7 +92,7 @@ public class JobTests
 
         Assert.Equal(0, Run(home, cleaner).Item1);
         Assert.Equal(new[] { "0.3.30" + suffix, "0.3.31" + suffix, "0.4.0" + suffix, "EVNEVEX-Fenstersymbole" },
-            Directory.GetDirectories(root).Select(Path.GetFileName).OrderBy(d => d, StringComparer.Ordinal));
+            RuleTests.Folders(root));
     }
 
     [Fact]

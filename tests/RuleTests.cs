@@ -219,7 +219,7 @@ public class RuleTests
         File.WriteAllText(Path.Combine(root, name, "evnevex-programmdateien.txt"), string.Join("\n", files));
     }
 
-    static string[] Folders(string root) { return Directory.GetDirectories(root).Select(Path.GetFileName).OrderBy(d => d, StringComparer.Ordinal).ToArray(); }
+    internal static string[] Folders(string root) { return Directory.GetDirectories(root).Select(Path.GetFileName).OrderBy(d => d, StringComparer.Ordinal).ToArray(); }
 
     [Fact]
     public void SweepKeepsActiveReserveAndNewerAndRetriesWhatIsBusy()
