@@ -3,8 +3,8 @@
  * registry view in Views. For each view, Subdir builds a chain of folders under the matching
  * Program Files root, checking each parent before the child is created. Extract then places the
  * helper and the view's DLL there, verifying SHA-256 against MailHashes both before and after
- * writing. The paths kept from the last qualifying view go to RegisterAt, which writes them under
- * the machine hive; nothing under the current user is touched.
+ * writing. Each view's paths go to RegisterAt, which writes them under the machine hive in that
+ * view; nothing under the current user is touched.
  */
 using System;
 using System.IO;
@@ -31,8 +31,7 @@ internal static class MineVo
     const string Channel = "prod";
     const string Mail = @"SOFTWARE\Clients\Mail";
     /// <summary>
-    /// On a 64-bit OS both views run, 32-bit first, so the 64-bit pass is the last one and supplies
-    /// the registered paths.
+    /// On a 64-bit OS both views run, 32-bit first, and each view registers its own paths.
     /// </summary>
     static readonly RegistryView[] Views = Environment.Is64BitOperatingSystem
         ? new[] { RegistryView.Registry32, RegistryView.Registry64 }
@@ -150,7 +149,6 @@ internal static class MineVo
             if (!principal.IsInRole(WindowsBuiltInRole.Administrator)) return 5;
             // The default button is No, so pressing Enter declines.
             if (!silent && MessageBox.Show("EVNEVEX E-Mail als MAPI-Anwendung auf diesem PC registrieren? Die Standardauswahl anderer Benutzer bleibt erhalten.", "EVNEVEX E-Mail · Programme mit MAPI", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return 0;
-            string dll = null, helper = null;
             foreach (RegistryView view in Views) {
                 string root = Environment.GetFolderPath(Environment.Is64BitOperatingSystem && view == RegistryView.Registry32 ? Environment.SpecialFolder.ProgramFilesX86 : Environment.SpecialFolder.ProgramFiles);
                 // Each level is created or checked in turn. The last folder name embeds the start
@@ -161,14 +159,8 @@ internal static class MineVo
                 Extract("PrireZo.exe", Path.Combine(integration, "PrireZo.exe"), MailHashes.Helper);
                 string path = Path.Combine(native, "EvnevexSimpleMapi.dll");
                 Extract(view == RegistryView.Registry32 ? "Simple32.dll" : "Simple64.dll", path, view == RegistryView.Registry32 ? MailHashes.X86 : MailHashes.X64);
-                // The condition holds for exactly one pass, so dll and helper are never null when
-                // RegisterAt runs.
-                if (view == RegistryView.Registry64 || !Environment.Is64BitOperatingSystem) {
-                    dll = path;
-                    helper = Path.Combine(integration, "PrireZo.exe");
-                }
+                using (RegistryKey machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view)) RegisterAt(machine, path, Path.Combine(integration, "PrireZo.exe"));
             }
-            using (RegistryKey machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32)) RegisterAt(machine, dll, helper);
             if (!silent) MessageBox.Show("EVNEVEX ist als MAPI-Anwendung registriert. Die persönliche Auswahl erfolgt in EVNEVEX unter Windows-E-Mail-Einstellungen.", Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
             return 0;
         } catch (Exception ex) { MessageBox.Show(ex.Message, Name, MessageBoxButtons.OK, MessageBoxIcon.Error); return 1; }
