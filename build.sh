@@ -25,14 +25,14 @@ cp stubs/package.json stubs/main.cjs "$out/program/"
 for icon in app email kalender; do cp stubs/blank.ico "$out/program/$icon-icon.ico"; done
 
 # The launcher and the mail handler.
-mcs $refs -out:"$out/EVNEVEXAppZentrale.exe" 004_part/src/Start.cs
-mcs $refs -out:"$out/PrireZo.exe" 003_part/src/PrireZo.cs
+mcs $refs -out:"$out/EVNEVEXAppZentrale.exe" src/Start.cs
+mcs $refs -out:"$out/PrireZo.exe" src/PrireZo.cs
 
 # MineVo embeds the mail handler and both providers, from a copy stamped with their digests.
 sed -e "s/a7c1ab563edc4751112185294af3192c234cff4781e2eca4330128273c025910/$(sha "$out/PrireZo.exe")/" \
     -e "s/081cf7a0216120394196885bae1850fded65ec36da9b00b8857adad8dfacdb2a/$(sha "$out/Simple32.dll")/" \
     -e "s/c599d29d5884347c47120cf3a8dee125111c2adda03b8081e05d637d23f1d4cc/$(sha "$out/Simple64.dll")/" \
-    001_part/src/MapiSetup.cs > "$out/src/MapiSetup.cs"
+    src/MapiSetup.cs > "$out/src/MapiSetup.cs"
 mcs $refs -out:"$out/MineVo.exe" -resource:"$out/PrireZo.exe",PrireZo.exe \
   -resource:"$out/Simple32.dll",Simple32.dll -resource:"$out/Simple64.dll",Simple64.dll "$out/src/MapiSetup.cs"
 cp "$out/PrireZo.exe" "$out/MineVo.exe" "$out/program/"
@@ -44,7 +44,7 @@ cp "$out/PrireZo.exe" "$out/MineVo.exe" "$out/program/"
   (cd "$out/program" && ls; echo SolvoRa.exe) | sort -u | sed 's|^|resources/app/|'
   echo EVNEVEXAppZentrale.exe
 } > "$out/evnevex.files"
-mcs $refs -out:"$out/SolvoRa.exe" -resource:"$out/evnevex.files",evnevex.files 002_part/src/VersionCleanup.cs
+mcs $refs -out:"$out/SolvoRa.exe" -resource:"$out/evnevex.files",evnevex.files src/VersionCleanup.cs
 cp "$out/SolvoRa.exe" "$out/program/"
 (cd "$out/runtime" && zip -qX "$out/runtime.zip" *)
 (cd "$out/program" && zip -qX "$out/program.zip" *)
@@ -53,10 +53,10 @@ cp "$out/SolvoRa.exe" "$out/program/"
 sed -e "s/c4ec1d2ee74f83583f0f960a511efb77c6208162f441d969e18c3ad5b7346be3/$(sha "$out/program.zip")/g" \
     -e "s/20155c8b8aa5b1f575f3757bdf21490e0bac2f19a65a26ce9ba99bcf9f2c69bd/$(sha "$out/runtime.zip")/" \
     -e "s/ac9c7316414085220a22e2a9bfc15a138746d867630d8b90f66e8285ce98abd1/$(sha "$out/EVNEVEXAppZentrale.exe")/g" \
-    005_part/src/Setup.cs > "$out/src/Setup.cs"
+    src/Setup.cs > "$out/src/Setup.cs"
 mcs $refs -main:Setup -out:"$out/Setup.exe" -resource:"$out/runtime.zip",runtime.zip \
   -resource:"$out/program.zip",program.zip -resource:"$out/EVNEVEXAppZentrale.exe",start.exe \
-  -resource:"$out/evnevex.files",evnevex.files "$out/src/Setup.cs" 005_part/src/TaskbarLinks.cs 002_part/src/VersionCleanup.cs
+  -resource:"$out/evnevex.files",evnevex.files "$out/src/Setup.cs" src/TaskbarLinks.cs src/VersionCleanup.cs
 echo "built into $out"
 
 # The tests run in a HOME of their own, so Mono's registry and the per-user folders start empty.
