@@ -333,8 +333,8 @@ internal static class PrireZo {
   }
 
   private static bool Elevated() {
-    var principal = new System.Security.Principal.WindowsPrincipal(System.Security.Principal.WindowsIdentity.GetCurrent());
-    return principal.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
+    var principal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
+    return principal.IsInRole(WindowsBuiltInRole.Administrator);
   }
 
   /// <summary>
@@ -382,7 +382,7 @@ internal static class PrireZo {
   /// Local\Programs\Product and Program exists inside it.
   /// </summary>
   private static string InstalledProgram() {
-    string release = Convert.ToString(Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\" + Config, "InstallDir", null));
+    string release = Convert.ToString(Registry.GetValue("HKEY_CURRENT_USER\\" + Config, "InstallDir", null));
     if (String.IsNullOrEmpty(release)) { throw new IOException("Bitte EVNEVEX E-Mail zuerst für diesen Windows-Benutzer installieren."); }
     string local = Path.Combine(Local, "Programs", Product);
     if (!String.Equals(Path.GetDirectoryName(Path.GetFullPath(release)), local, StringComparison.OrdinalIgnoreCase)) { throw new IOException("Ungültiger EVNEVEX-Installationspfad."); }
@@ -443,8 +443,7 @@ internal static class PrireZo {
     /// call.
     /// </summary>
     internal Request(string root) {
-      Guid guid = Guid.NewGuid();
-      Token = guid.ToString("N");
+      Token = Guid.NewGuid().ToString("N");
       Directory.CreateDirectory(root);
       RefuseReparse(root);
       Dir = Path.Combine(root, Token);
@@ -642,7 +641,7 @@ internal static class PrireZo {
              !String.Equals(Path.GetDirectoryName(release), Path.Combine(Local, "Programs", Product), StringComparison.OrdinalIgnoreCase)) {
           return 2;
         }
-        Register(Microsoft.Win32.Registry.CurrentUser, release, true);
+        Register(Registry.CurrentUser, release, true);
         return 0;
       }
       // Accepted shapes are exactly --from-mapi, --open with one value, or --attach with 1 to 30

@@ -163,7 +163,7 @@ internal static class VersionCleanup {
         files.Add(path);
       } else {
         string child = relative + "/";
-        if (!System.Linq.Enumerable.Any(allowed, delegate(string s) {
+        if (!allowed.Any(delegate(string s) {
           return s.StartsWith(child, StringComparison.OrdinalIgnoreCase);
         }) || !GetFiles(path, child, allowed, files, directories)) return false;
         directories.Add(path);
