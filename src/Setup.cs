@@ -61,14 +61,14 @@ internal class Setup
                 // The trailing separator keeps a sibling such as root "C:\r" from accepting
                 // "C:\r2\x"; an entry named "../x" resolves to "C:\x" and is rejected.
                 string prefix = Path.GetFullPath(root) + Path.DirectorySeparatorChar;
-                foreach (ZipArchiveEntry ae in zip.Entries)
+                foreach (ZipArchiveEntry entry in zip.Entries)
                 {
-                    string target = Path.GetFullPath(Path.Combine(root, ae.FullName.Replace('/', Path.DirectorySeparatorChar)));
+                    string target = Path.GetFullPath(Path.Combine(root, entry.FullName.Replace('/', Path.DirectorySeparatorChar)));
                     if (!target.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                         throw new InvalidDataException("Ungültiger Paketpfad.");
                     // Zip directory entries end in "/" and have no content, so only the folder is
                     // created.
-                    if (ae.FullName.EndsWith("/"))
+                    if (entry.FullName.EndsWith("/"))
                     {
                         Directory.CreateDirectory(target);
                         continue;
@@ -76,7 +76,7 @@ internal class Setup
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
                     // CreateNew throws if the file already exists, so a duplicate entry name or a
                     // non-empty target ends the install instead of overwriting.
-                    using (Stream item = ae.Open())
+                    using (Stream item = entry.Open())
                     using (FileStream file = new FileStream(target, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                     {
                         item.CopyTo(file);
@@ -154,18 +154,18 @@ internal class Setup
             using (Stream input = Source.GetManifestResourceStream(pkg))
             using (ZipArchive zip = new ZipArchive(input, ZipArchiveMode.Read))
             {
-                foreach (ZipArchiveEntry ae in zip.Entries)
+                foreach (ZipArchiveEntry entry in zip.Entries)
                 {
-                    if (ae.FullName.EndsWith("/")) continue;
+                    if (entry.FullName.EndsWith("/")) continue;
                     // Program package entries live under resources\app, and runtime entries live
                     // at the release root.
-                    string path = Path.Combine(pkg == "program.zip" ? Path.Combine(release, "resources\\app") : release, ae.FullName);
-                    if (pkg == "runtime.zip" && ae.FullName == "electron.exe")
+                    string path = Path.Combine(pkg == "program.zip" ? Path.Combine(release, "resources\\app") : release, entry.FullName);
+                    if (pkg == "runtime.zip" && entry.FullName == "electron.exe")
                         path = Path.Combine(release, "electron.exe");
                     using (FileStream actual = File.OpenRead(path))
-                    using (Stream expected = ae.Open())
+                    using (Stream expected = entry.Open())
                     {
-                        if (actual.Length != ae.Length || Digest(actual) != Digest(expected))
+                        if (actual.Length != entry.Length || Digest(actual) != Digest(expected))
                             throw new InvalidDataException("Vorhandener Programmstand ist unvollständig.");
                     }
                 }
@@ -196,7 +196,7 @@ internal class Setup
             Directory.CreateDirectory(root);
 
             string installed = null;
-            bool missingCurrentMeta = false;
+            bool retryCleanup = false;
             using (Mutex mutex = new Mutex(false, @"Local\EVNEVEXAppZentraleInstaller"))
             {
                 bool locked;
@@ -260,7 +260,7 @@ internal class Setup
                     Shortcut(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), exe, TaskbarLinks.InstalledIcon(root, ""));
                     TaskbarLinks.RefreshDefault(root, release, false);
                 }
-                string oldPointer = Path.Combine(root, "installierte-version.txt");
+                string pointer = Path.Combine(root, "installierte-version.txt");
                 string tmp = Path.Combine(root, ".version-" + Guid.NewGuid().ToString("N"));
                 // The previous selection is read before the pointer file is overwritten, so the
                 // sweep knows which version was current before this run.
@@ -269,16 +269,16 @@ internal class Setup
                 // or File.Move, so readers see the old name or the new one and never a partial
                 // file.
                 File.WriteAllText(tmp, Path.GetFileName(release), new UTF8Encoding(false));
-                if (File.Exists(oldPointer)) File.Replace(tmp, oldPointer, null);
-                else File.Move(tmp, oldPointer);
-                if (!testMode) missingCurrentMeta = VersionCleanup.SweepAfterInstall(root, oldSelection);
+                if (File.Exists(pointer)) File.Replace(tmp, pointer, null);
+                else File.Move(tmp, pointer);
+                if (!testMode) retryCleanup = VersionCleanup.SweepAfterInstall(root, oldSelection);
                 mutex.ReleaseMutex();
             }
             if (!testMode)
             {
-                // Runs after the mutex is released, and only when the sweep reported that the
-                // current release still needs follow-up.
-                if (missingCurrentMeta) VersionCleanup.StartRetry(installed);
+                // Runs after the mutex is released, and only when the sweep reported a blocked
+                // removal that the cleaner in the installed release should retry.
+                if (retryCleanup) VersionCleanup.StartRetry(installed);
                 string exe = Path.Combine(installed, "EVNEVEXAppZentrale.exe");
                 // The launch prompt is skipped only when "--ohne-start" is the only argument.
                 if (args.Length != 1 || args[0] != "--ohne-start")

@@ -381,9 +381,9 @@ internal static class VersionCleanup {
       string root = InstalledRoot();
       string active = Selected(root);
       if (!ReleaseName.IsMatch(active)) return 0;
-      string state = Path.Combine(root, active, @"resources\app\SolvoRa.exe");
+      string cleaner = Path.Combine(root, active, @"resources\app\SolvoRa.exe");
       // Only the copy inside the active release continues.
-      if (!Names.Equals(Path.GetFullPath(state), Assembly.GetExecutingAssembly().Location)) return 0;
+      if (!Names.Equals(Path.GetFullPath(cleaner), Assembly.GetExecutingAssembly().Location)) return 0;
       using (Mutex leader = new Mutex(false, InstallMutex + ".Bereinigung." + active)) {
         // Tried without waiting, so only one cleaner loops for each selection.
         if (!Acquire(leader, 0)) return 0;
