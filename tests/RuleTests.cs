@@ -1,4 +1,4 @@
-// The rules that the jobs rest on where Mono stops the job itself (see ../shared/JOBS.md), through
+// The rules that the jobs rest on where Mono stops the job itself (see the README), through
 // the programs' internal methods.
 using System;
 using System.Collections.Generic;
