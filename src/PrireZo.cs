@@ -50,7 +50,7 @@ internal static class PrireZo {
   [DllImport("Shlwapi.dll", CharSet = CharSet.Unicode)]
   private static extern int AssocQueryString(uint flags, uint type, string association, string verb, StringBuilder result, ref uint size);
   [DllImport("shell32.dll")]
-  private static extern void SHChangeNotify(uint type, uint flags, IntPtr one, IntPtr two);
+  private static extern void SHChangeNotify(uint change, uint flags, IntPtr item, IntPtr other);
 
   /// <summary>
   /// Calls AssocQueryString twice: first with a null buffer to learn the needed size, then to fill
