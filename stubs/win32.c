@@ -59,7 +59,7 @@ uint32_t GetLongPathName(const uint16_t *name, uint16_t *buffer, uint32_t size)
 }
 
 /* Nothing is told: there is no shell to notify. */
-void SHChangeNotify(int change, uint32_t flags, const void *one, const void *two)
+void SHChangeNotify(int change, uint32_t flags, const void *item, const void *other)
 {
 }
 
